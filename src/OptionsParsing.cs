@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using ZalriLio.Oracle.Compare.EngineController.Shared.DataSources;
-using ZalriLio.GarvoRia.DomainTypes.Options;
-using ZalriLio.GarvoRia.EngineShared.Options;
-using ZalriLio.GarvoRia.Error;
-using ZalriLio.GarvoRia.FileSystem;
-using ZalriLio.Oracle.SchemaCompare.ObjectModel;
-using ZalriLio.Oracle.SchemaCompare.ObjectModel.Filter;
+using RedGate.Oracle.Compare.EngineController.Shared.DataSources;
+using RedGate.GarvoRia.DomainTypes.Options;
+using RedGate.GarvoRia.EngineShared.Options;
+using RedGate.GarvoRia.Error;
+using RedGate.GarvoRia.FileSystem;
+using RedGate.Oracle.SchemaCompare.ObjectModel;
+using RedGate.Oracle.SchemaCompare.ObjectModel.Filter;
 
 
 namespace GarvoRia.SchemaCompareOracle;

@@ -595,12 +595,12 @@ public class SchemaCompareOracle(IRgcLogger logger) : ICompareEngine
     // Only the schemas passed in are read from the snapshot; for Compare these are the mapping
     // keys for the source and the values for the target, so both sides cover the mapped schemas.
     var dataSource = new SnapshotStreamDataSource(stream, schemas);
-    // The database version is passed as null, so the version must come from the snapshot stream
-    // itself.
-    var populator = SnapshotStreamPopulator.Create(
+    // Compare reads whole snapshots, so no ignore rules apply here; the version comes from the
+    // snapshot stream itself.
+    IPopulator populator = SnapshotStreamPopulator.Create(
       dataSource,
-      schemasToPopulate: schemas,
-      databaseVersion: null!,
+      schemas,
+      new RedGate.Oracle.Compare.EngineController.Shared.DataSources.FilteringDataSource(),
       options);
     populator.Populate();
 
