@@ -1,4 +1,5 @@
 // The host's part, as a short example: dotnet run --project example -- COMMAND [paths] [--key=value ...]
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GarvoRia.SchemaCompareOracle;
@@ -16,7 +17,8 @@ var engine = new SchemaCompareOracle(new StandardErrorLogger());
 var progress = new NoProgress();
 ExistingFilePath File(int i) => new FilePath(paths[i]).AssertExists();
 FileContents Contents(int i) => new(System.IO.File.ReadAllText(File(i).Value));
-string Json(object o) => JsonSerializer.Serialize(o, new JsonSerializerOptions { WriteIndented = true, Converters = { new JsonStringEnumConverter() } });
+string Json(object o) => JsonSerializer.Serialize(o, new JsonSerializerOptions
+    { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new JsonStringEnumConverter() } });
 
 try
 {
@@ -35,7 +37,8 @@ try
         _ => throw new RgcException(ErrorCode.CommandlineOptionsError, SensitiveString.KnownSafe(
             "Commands: metadata, model-default, model-file, model-live, model-folder, compare, generate-script, generate-folder, generate-goal-folder, run-script")),
     };
-    Console.Write(output);
+    if (output.Length > 0)
+        Console.WriteLine(output);
 }
 catch (RgcException e)
 {

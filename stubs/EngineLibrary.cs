@@ -357,8 +357,8 @@ namespace RedGate.Oracle.SchemaCompare.Comparison
             var unmatched = target.Objects.ToList();
             foreach (var s in source.Objects)
             {
-                var t = unmatched.FirstOrDefault(t => t.GetType() == s.GetType() && t.Name == s.Name
-                    && schemaMappings.TryGetValue(s.Schema, out var schema) && t.Schema == schema);
+                var t = unmatched.FirstOrDefault(o => o.GetType() == s.GetType() && o.Name == s.Name
+                    && schemaMappings.TryGetValue(s.Schema, out var schema) && o.Schema == schema);
                 unmatched.Remove(t!);
                 var status = t == null ? ComparisonStatus.InSourceOnly
                     : Normalise(s.Definition).Equals(Normalise(t.Definition),
@@ -486,15 +486,14 @@ namespace RedGate.Oracle.BatchSplitting
             {
                 if (statement.Length == 0 && line.Trim().Length == 0)
                     continue;
-                var isPlSql = PlSqlUnit.IsMatch(statement + line);
-                if (isPlSql && line.Trim() == "/")
+                if (line.Trim() == "/" && PlSqlUnit.IsMatch(statement))
                 {
                     yield return keepTerminators ? statement + "\n/" : statement;
                     statement = "";
                     continue;
                 }
                 statement += (statement.Length == 0 ? "" : "\n") + line;
-                if (!isPlSql && line.TrimEnd().EndsWith(';'))
+                if (line.TrimEnd().EndsWith(';') && !PlSqlUnit.IsMatch(statement))
                 {
                     var ended = statement.TrimEnd();
                     yield return keepTerminators ? ended : ended[..^1];
