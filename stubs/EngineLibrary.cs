@@ -62,12 +62,7 @@ namespace RedGate.Oracle.Common
 {
     public interface IDatabaseIdentifier;
 
-    public sealed class DatabaseIdentifierManual(string host, string instance, bool isSnapshot = false) : IDatabaseIdentifier
-    {
-        public string Host => host;
-        public string Instance => instance;
-        public bool IsSnapshot => isSnapshot;
-    }
+    public sealed class DatabaseIdentifierManual(string host, string instance, bool isSnapshot = false) : IDatabaseIdentifier;
 }
 
 namespace RedGate.Oracle.Common.DataSources
