@@ -96,8 +96,10 @@ namespace RedGate.Oracle.Compare.EngineController.Shared.DataSources
             .Select(r => new Regex("^" + Regex.Escape(r).Replace(@"\*", ".*") + "$", RegexOptions.IgnoreCase)).ToArray();
 
         /// <summary>One rule a line; blank lines are skipped.</summary>
-        public static FilteringDataSource LoadFromDisk(string path)
-            => new(File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray());
+        public static FilteringDataSource LoadFromDisk(string path) => new(ReadLines(path));
+
+        /// <summary>The trimmed, non-blank lines of a rules file; the comparison filter reads its file the same way.</summary>
+        internal static string[] ReadLines(string path) => File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
 
         public bool IsExcluded(string schema, string name) => _rules.Any(r => r.IsMatch($"{schema}.{name}"));
     }
@@ -234,7 +236,7 @@ namespace RedGate.Oracle.SchemaCompare.ObjectModel.Filter
     {
         public static DifferenceFilter LoadFromDisk(string path)
         {
-            var types = File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+            var types = RedGate.Oracle.Compare.EngineController.Shared.DataSources.FilteringDataSource.ReadLines(path);
             foreach (var type in types)
                 if (!Enum.GetNames<ObjectType>().Contains(type))
                     throw new InvalidDataException($"Unknown object type in comparison filter: {type}");
@@ -369,7 +371,7 @@ namespace RedGate.Oracle.SchemaCompare.Comparison
             => options[Option.IgnoreWhiteSpace] ? Regex.Replace(definition, @"\s+", " ").Trim() : definition;
 
         private static string Key(ISchemaObjectDifference d)
-            => (d.ObjectInSource ?? d.ObjectInTarget)!.GetType().Name + " " + (d.ObjectInSource ?? d.ObjectInTarget)!.FullyQualifiedName;
+            => (d.ObjectInSource ?? d.ObjectInTarget) is { } o ? $"{o.GetType().Name} {o.FullyQualifiedName}" : "";
 
         public IEnumerator<ISchemaObjectDifference> GetEnumerator() => _differences.GetEnumerator();
 
