@@ -258,8 +258,13 @@ internal class OptionsParsing
                 SensitiveString.KnownSafe("source_schemas and target_schemas must contain the same number of elements"));
         }
 
-        // ToDictionary throws if a source schema appears twice, so each source schema must be
-        // unique; target schemas may repeat.
+        // Each source schema must be unique, as it keys the mapping; target schemas may repeat.
+        if (sourceSchemas.Distinct().Count() != sourceSchemas.Length)
+        {
+            throw new RgcException(ErrorCode.CommandlineOptionsError,
+                SensitiveString.KnownSafe("source_schemas must not contain the same schema twice"));
+        }
+
         var schemaMapping = sourceSchemas.Zip(targetSchemas).ToDictionary(x => x.Item1, x => x.Item2);
         return new ComparisonOptions(engineOptions, schemaMapping, filter);
     }

@@ -292,7 +292,7 @@ public class SchemaCompareOracle(IRgcLogger logger) : ICompareEngine
   {
     // Must run before the Devart connection below is created.
     _licenseDevart.EnsureDone();
-    var con = new OracleConnection(ToConnectionString(target.JdbcUrl, target.Username, target.Password));
+    using var con = new OracleConnection(ToConnectionString(target.JdbcUrl, target.Username, target.Password));
     con.Open();
     // The script is split into single statements because each command can execute only one.
     // Statements run one at a time on one connection with no transaction, so a failure leaves
@@ -301,7 +301,7 @@ public class SchemaCompareOracle(IRgcLogger logger) : ICompareEngine
     var batches = batchSplitter.SplitScriptIntoStatements(false);
     foreach (var batch in batches)
     {
-      var cmd = (OracleCommand) con.CreateCommand();
+      using var cmd = (OracleCommand) con.CreateCommand();
       cmd.CommandText = batch;
       cmd.ExecuteNonQuery();
     }

@@ -17,7 +17,11 @@ namespace Devart.Data.Oracle
 
     public sealed class OracleConnection(string connectionString) : IDisposable
     {
+        private static int _openSessions;
         private string? _path;
+
+        /// <summary>The server's sessions: each opened connection holds one until it is disposed.</summary>
+        public static int OpenSessions => _openSessions;
 
         public void Open()
         {
@@ -31,6 +35,7 @@ namespace Devart.Data.Oracle
             var folder = Environment.GetEnvironmentVariable("ORACLE_STANDIN_DIR") is { Length: > 0 } dir ? dir : Path.GetTempPath();
             Directory.CreateDirectory(folder);
             _path = Path.Combine(folder, $"oracle-{server}-{port}-{database}.json");
+            Interlocked.Increment(ref _openSessions);
         }
 
         public OracleCommand CreateCommand() => new(this);
@@ -44,11 +49,16 @@ namespace Devart.Data.Oracle
 
         internal void Save(List<OracleObject> objects) => File.WriteAllText(_path!, JsonSerializer.Serialize(objects));
 
-        public void Dispose() => _path = null;
+        public void Dispose()
+        {
+            if (_path != null)
+                Interlocked.Decrement(ref _openSessions);
+            _path = null;
+        }
     }
 
     /// <summary>Runs one statement: CREATE [OR REPLACE] of an object, or DROP of one.</summary>
-    public sealed class OracleCommand(OracleConnection connection)
+    public sealed class OracleCommand(OracleConnection connection) : IDisposable
     {
         private const string Identifier = @"(""[^""]+""|[\w$#]+)";
         private static readonly Regex Create = new(
@@ -87,6 +97,8 @@ namespace Devart.Data.Oracle
             connection.Save(objects);
             return 0;
         }
+
+        public void Dispose() { }
 
         /// <summary>Oracle folds an unquoted name to upper case and keeps a quoted one as it is.</summary>
         private static string Name(string identifier) => identifier.StartsWith('"') ? identifier.Trim('"') : identifier.ToUpperInvariant();

@@ -25,6 +25,7 @@ public class LiveJobTests
     {
         var url = Host.NewDatabase();
         _host.RunScript(url, Objects);
+        Assert.Equal(0, OracleConnection.OpenSessions);
         var empty = Host.File(_host.Engine.ModelDefault(Host.Options("schemas=APP")).FileContents.Contents);
         var schemas = new[] { "source_schemas=APP", "target_schemas=APP" };
 
@@ -96,6 +97,7 @@ public class LiveJobTests
         var e = Assert.Throws<OracleException>(() => _host.RunScript(url,
             "CREATE TABLE app.first (id NUMBER);\nCREATE TABLE app.first (id NUMBER);\nCREATE TABLE app.last (id NUMBER);"));
         Assert.StartsWith("ORA-00955", e.Message);
+        Assert.Equal(0, OracleConnection.OpenSessions);
         var left = _host.Compare(_host.ModelLive(url, "schemas=APP"), _host.ModelLive(url, "schemas=APP"), "source_schemas=APP", "target_schemas=APP");
         Assert.Equal("FIRST", Assert.Single(left).ObjectInSource!.Name);
     }
