@@ -301,7 +301,7 @@ public class SchemaCompareOracle(IRgcLogger logger) : ICompareEngine
     var batches = batchSplitter.SplitScriptIntoStatements(false);
     foreach (var batch in batches)
     {
-      using var cmd = (OracleCommand) con.CreateCommand();
+      using var cmd = con.CreateCommand();
       cmd.CommandText = batch;
       cmd.ExecuteNonQuery();
     }

@@ -53,7 +53,7 @@ namespace GarvoRia.SchemaCompareOracle
 
 	    void ICancellable.CancelOperation()
 	    {
-	        ((Cancellable) _serializer).CancelOperation();
+	        _serializer.CancelOperation();
         }
 
 	    public StatusEventHandler Status
